@@ -144,8 +144,7 @@ namespace OBSARIX.VPN
                 return;
             }
 
-            if (root.ValueKind == JsonValueKind.Object
-                && root.TryGetProperty("type", out var type) && type.ValueKind == JsonValueKind.String && type.GetString() == "console")
+            if (root.ValueKind == JsonValueKind.Object && GetString(root, "type") == "console")
             {
                 Logger.Web(GetString(root, "message") ?? "", GetString(root, "level") ?? "LOG");
                 return;

@@ -28,7 +28,8 @@ namespace OBSARIX.VPN.Tests
             {
                 lock (_events)
                 {
-                    if (_events.Any(e => e.Status == status)) return _events.First(e => e.Status == status);
+                    var found = _events.FirstOrDefault(e => e.Status == status);
+                    if (found.Status != null) return found;
                 }
                 Assert.True(DateTime.UtcNow < deadline, "No status " + status + ": " + string.Join(", ", _events));
                 Thread.Sleep(20);
