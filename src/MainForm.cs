@@ -752,7 +752,11 @@ namespace OBSARIX.VPN
                 if (_vpnToggleItem != null)
                 {
                     _vpnToggleItem.Text = isConnected ? "Отключить VPN" : "Подключить VPN";
+                    // Each call makes a new bitmap that this item owns, so the one it replaces is
+                    // disposed.
+                    var oldImage = _vpnToggleItem.Image;
                     _vpnToggleItem.Image = FluentIconHelper.CreateVpnIcon(isConnected);
+                    oldImage?.Dispose();
                 }
             }
             catch { }

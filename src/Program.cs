@@ -86,7 +86,9 @@ namespace OBSARIX.VPN
                 Logger.App("Создание экземпляра MainForm...", "INFO");
                 var mainForm = new MainForm(initialUrl);
                 // The pipe server starts before the message loop so later launches can reach this
-                // window.
+                // window. The handle is created first: the server's BeginInvoke needs it, and the
+                // call it queues then waits for the message loop instead of being lost.
+                _ = mainForm.Handle;
                 StartPipeServer(mainForm);
 
                 Logger.App("MainForm создана, запуск Application.Run", "INFO");
