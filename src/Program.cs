@@ -169,13 +169,13 @@ namespace OBSARIX.VPN
             // Запускаем отдельный фоновый поток для ожидания входящих диплинков
             _ = Task.Run(async () =>
             {
-                // Each pass creates a server instance, serves one client and disposes it. -1
-                // allows as many instances as the system permits.
+                // Each pass creates a server instance, serves one client and disposes it.
+                // MaxAllowedServerInstances allows as many instances as the system permits.
                 while (true)
                 {
                     try
                     {
-                        using (NamedPipeServerStream pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.In, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                        using (NamedPipeServerStream pipeServer = new NamedPipeServerStream(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                         {
                             await pipeServer.WaitForConnectionAsync();
                             using (StreamReader reader = new StreamReader(pipeServer, Encoding.UTF8))
