@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Text.Json;
-using OBSARIX.VPN;
 
 namespace OBSARIX.VPN
 {
@@ -120,9 +119,9 @@ namespace OBSARIX.VPN
 
             supportItem.DropDownItems.Add(supportBotSubItem);
             supportItem.DropDownItems.Add(emailSubItem);
-            ((ToolStripDropDownMenu)supportItem.DropDown).Renderer = _trayMenu.Renderer;
-            ((ToolStripDropDownMenu)supportItem.DropDown).BackColor = Color.FromArgb(32, 32, 34);
-            ((ToolStripDropDownMenu)supportItem.DropDown).ForeColor = Color.FromArgb(240, 240, 240);
+            supportItem.DropDown.Renderer = _trayMenu.Renderer;
+            supportItem.DropDown.BackColor = Color.FromArgb(32, 32, 34);
+            supportItem.DropDown.ForeColor = Color.FromArgb(240, 240, 240);
             supportItem.DropDown.Font = _trayMenu.Font;
             supportItem.DropDown.Padding = new Padding(2, 4, 2, 4);
 
