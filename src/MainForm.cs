@@ -187,12 +187,12 @@ namespace OBSARIX.VPN
 
             var exitItem = CreateMenuItem("Выход", FluentIconHelper.CreateExitIcon(), () => { ExitApp(); });
 
-            var sep2 = new ToolStripSeparator { AutoSize = false, Height = 7 };
+            var separator = new ToolStripSeparator { AutoSize = false, Height = 7 };
 
             _trayMenu.Items.Add(openItem);
             _trayMenu.Items.Add(_vpnToggleItem);
             _trayMenu.Items.Add(supportItem);
-            _trayMenu.Items.Add(sep2);
+            _trayMenu.Items.Add(separator);
             _trayMenu.Items.Add(exitItem);
 
             var trayIconImage = this.Icon ?? LoadAppIcon() ?? SystemIcons.Application;
